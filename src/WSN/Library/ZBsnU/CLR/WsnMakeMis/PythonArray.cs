@@ -102,5 +102,13 @@ namespace WsnBuild
             ExecuteTest("Array Copy (negative start)", -2, 2, test);
             ExecuteTest("1 element copy", 1, 1, test);
         }
+
+
+        static void ExecuteTest(string name, int start, int end, string[] src)
+        {
+            System.Console.WriteLine(name + " (" + start + ", " + end + "):");
+            foreach (string element in PySubset(src, start, end))
+                System.Console.WriteLine("    " + element);
+        }
     }
 }
