@@ -81,7 +81,7 @@ Usage: Usage: WsnMakeMis -m myMis.mis -b myMis.bin -r myMis.raw myMis.xml
             // write error
             // gw_error_code_t code;
             // string_8_t name;
-            rawFile.Write(PackLib.Pack("Bs", id, s));
+            rawFile.Write(PackLib.Pack("BBs", id, s.Length, s));
         }
 
 
