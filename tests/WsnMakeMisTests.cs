@@ -32,12 +32,15 @@ namespace WsnBuild
             return (process.ExitCode, error, dir);
         }
 
-        static byte[] RawImage(string xml)
+        // Runs WsnMakeMis, which must succeed, and gives the folder of its outputs.
+        static string Compile(string xml, string args = Outputs)
         {
-            var (code, error, dir) = Run(xml);
+            var (code, error, dir) = Run(xml, args);
             Assert.True(code == 0, error);
-            return File.ReadAllBytes(Path.Combine(dir, "out.raw"));
+            return dir;
         }
+
+        static byte[] RawImage(string xml) => File.ReadAllBytes(Path.Combine(Compile(xml), "out.raw"));
 
         static string OneChannel(int version, string range) =>
             "<mis version=\"" + version + "\" module-id=\"1\" hotswap-id=\"0\" semaphore-time=\"0\"><name>m</name>" +
@@ -65,8 +68,7 @@ namespace WsnBuild
         [Fact]
         public void BinImageIsFfThenRawBytesBitReversed()
         {
-            var (code, error, dir) = Run(Example);
-            Assert.True(code == 0, error);
+            string dir = Compile(Example);
             byte[] raw = File.ReadAllBytes(Path.Combine(dir, "out.raw"));
             byte[] bin = File.ReadAllBytes(Path.Combine(dir, "out.bin"));
 
@@ -86,8 +88,7 @@ namespace WsnBuild
         [InlineData("WSN-TARGET.mis", "0")]
         public void MisImageIsDownloadMarkThenUpperCaseHex(string misName, string mark)
         {
-            var (code, error, dir) = Run(Example, "-m " + misName + " -b out.bin -r out.raw in.xml");
-            Assert.True(code == 0, error);
+            string dir = Compile(Example, "-m " + misName + " -b out.bin -r out.raw in.xml");
             string hex = Convert.ToHexString(File.ReadAllBytes(Path.Combine(dir, "out.raw")));
 
             Assert.Equal(mark + hex, File.ReadAllText(Path.Combine(dir, misName)));
