@@ -98,6 +98,7 @@ namespace WsnBuild
         [InlineData("-m out.mis -b out.bin -r out.raw", null, null, "Error: Wrong number of arguments")]
         [InlineData("-m out.mis -r out.raw -b out.bin in.xml", null, null, "Error: Did not find -b flag at correct location")]
         [InlineData("-m out.mis -b out.bin -r out.raw missing.xml", null, null, "Error: Could not load, or could not validate XML source file missing.xml")]
+        [InlineData(Outputs, "</mis>", "", "Error: Could not load, or could not validate XML source file in.xml")]
         [InlineData(Outputs, "hotswap-id=\"3\"", "hotswap-id=\"256\"", "Error:Integer too large for 8 bits (256)")]
         [InlineData(Outputs, "type=\"u16\"", "type=\"u64\"", "Error: Unrecognized attribute type")]
         [InlineData(Outputs, "version=\"64\"", "version=\"63\"", "Error: Only di, ai, ci, do, ao, and co channel types are supported")]
@@ -178,6 +179,17 @@ namespace WsnBuild
 
             // the default stands before the attribute and command counts, "PMM" and the checksum
             Assert.Equal(stored, BitConverter.ToUInt32(raw, raw.Length - 11));
+        }
+
+        [Fact]
+        public void DigitalRangeDefaultTakesOneBitAPoint()
+        {
+            byte[] raw = RawImage(OneChannel(64,
+                "<range type=\"u32\" id=\"0\" unit=\"0\"><low>0</low><high>255</high><default>0xA5</default></range>")
+                .Replace("type=\"ai\" points=\"1\"", "type=\"di\" points=\"8\""));
+
+            // id, type (8 bits), unit, low, high, then one byte of default before the counts, "PMM" and the checksum
+            Assert.Equal(new byte[] { 0, 8, 0, 0, 0, 0, 0, 255, 0, 0, 0, 0xA5 }, raw[^19..^7]);
         }
 
         [Theory]

@@ -126,12 +126,12 @@ Usage: Usage: WsnMakeMis -m myMis.mis -b myMis.bin -r myMis.raw myMis.xml
             string rangeStrType = rangeElem.GetAttribute("type");
             int rangeBitSize = 0;
             int rangeDataType = 0;
-            int totalRangesBitSize = 0;
+            int totalRangesBitSize = 1;
                        
             // get the range value bit size
             if(chanType == "di" || chanType == "do")
                 // digital inputs/outputs have a range size of # of points
-                totalRangesBitSize = rangeBitSize = (int)points;
+                rangeBitSize = (int)points;
             else
             {
                 totalRangesBitSize = 1;
@@ -454,7 +454,7 @@ Usage: Usage: WsnMakeMis -m myMis.mis -b myMis.bin -r myMis.raw myMis.xml
                 // confirm validity
                 xmlDomRep.Load(xmlFilename);
             }
-            catch (System.IO.FileNotFoundException e)
+            catch (Exception e)
             {
                 Console.Error.WriteLine(e.Message);
                 WsnUtils.WsnUtils.Die("Error: Could not load, or could not validate XML source file " + xmlFilename, helpString);
