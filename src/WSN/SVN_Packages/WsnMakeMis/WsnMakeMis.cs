@@ -126,12 +126,15 @@ Usage: Usage: WsnMakeMis -m myMis.mis -b myMis.bin -r myMis.raw myMis.xml
             string rangeStrType = rangeElem.GetAttribute("type");
             int rangeBitSize = 0;
             int rangeDataType = 0;
-            int totalRangesBitSize = 1;
+            int totalRangesBitSize = 0;
                        
             // get the range value bit size
             if(chanType == "di" || chanType == "do")
+            {
                 // digital inputs/outputs have a range size of # of points
+                totalRangesBitSize = 1;
                 rangeBitSize = (int)points;
+            }
             else
             {
                 totalRangesBitSize = 1;
