@@ -481,7 +481,7 @@ Usage: Usage: WsnMakeMis -m myMis.mis -b myMis.bin -r myMis.raw myMis.xml
 
             // dimension header - initialize to all 0
             rawFile.Write(PackLib.Pack("s", "GWF"));
-            int mis_start_pos = (int)rawFile.BaseStream.Position;
+            int mis_bytes_field_pos = (int)rawFile.BaseStream.Position;
             rawFile.Write(PackLib.Pack("xx"));
 
             // get the version, module ID, hot swap ID fields 
@@ -513,15 +513,15 @@ Usage: Usage: WsnMakeMis -m myMis.mis -b myMis.bin -r myMis.raw myMis.xml
             // store the position in the rawFile so that we
             // can update it later with the #bytes to skip here
             //for type safety check
-            int mis_bytes_field_pos = (int)(rawFile.BaseStream.Position);
+            int channel_space_field_pos = (int)(rawFile.BaseStream.Position);
             rawFile.Write(PackLib.Pack("x"));
 
             // +-+ Parse the CIS XML data-nodes -+-+
-            int nPointsInAllChannels = 0;
+            int nRepsInAllChannels = 0;
             for (int cis_i = 0; cis_i < cisElements.Count; cis_i++)
             {
                 XmlElement elem = (XmlElement)cisElements.Item(cis_i);
-                nPointsInAllChannels += ParseCis(rawFile, elem, misFileFormatVersion);
+                nRepsInAllChannels += ParseCis(rawFile, elem, misFileFormatVersion);
             }
 
             // +
@@ -533,12 +533,12 @@ Usage: Usage: WsnMakeMis -m myMis.mis -b myMis.bin -r myMis.raw myMis.xml
 
             // put the channel space in
             int endPosOfMIS = (int)rawFile.BaseStream.Position;
-            rawFile.Seek(mis_bytes_field_pos, SeekOrigin.Begin);
-            rawFile.Write(PackLib.Pack("B", nPointsInAllChannels));
+            rawFile.Seek(channel_space_field_pos, SeekOrigin.Begin);
+            rawFile.Write(PackLib.Pack("B", nRepsInAllChannels));
             
 
             // update the total mis bytes field
-            rawFile.Seek(mis_start_pos, SeekOrigin.Begin);
+            rawFile.Seek(mis_bytes_field_pos, SeekOrigin.Begin);
             rawFile.Write(PackLib.Pack("<H", endPosOfMIS + sizeof(ushort)));
 
             // rewind the file ptr to the beginning of the stream
