@@ -87,25 +87,25 @@ Usage: Usage: WsnMakeMis -m myMis.mis -b myMis.bin -r myMis.raw myMis.xml
 
         static double ParseRangeValue(BinaryWriter rawFile, XmlElement elem, string rangeTypeName)
         {
-            string rangeLowValue = GetTextContent(elem);
-            double lowValue;
+            string rangeValueStr = GetTextContent(elem);
+            double value;
             if (rangeTypeName == "f32")
             {
-                lowValue = System.Convert.ToDouble(rangeLowValue);
+                value = System.Convert.ToDouble(rangeValueStr);
 
-                rawFile.Write(PackLib.Pack("<f", (float)lowValue));
+                rawFile.Write(PackLib.Pack("<f", (float)value));
             }
             else
             {
-                lowValue = ParseInteger(rangeLowValue, 32);
+                value = ParseInteger(rangeValueStr, 32);
 
-                if (lowValue >= 0)
-                    rawFile.Write(PackLib.Pack("<L", (uint)lowValue));
+                if (value >= 0)
+                    rawFile.Write(PackLib.Pack("<L", (uint)value));
                 else
-                    rawFile.Write(PackLib.Pack("<l", (int)lowValue));
+                    rawFile.Write(PackLib.Pack("<l", (int)value));
             }
 
-            return lowValue;
+            return value;
         }
 
 
