@@ -602,42 +602,42 @@ Usage: Usage: WsnMakeMis -m myMis.mis -b myMis.bin -r myMis.raw myMis.xml
                 WsnUtils.WsnUtils.Die("Error: Could not reopen " + rawFilename + " for read access", helpString);
             }
 
-            List<byte> mishex = new List<byte>();
-            mishex.Add(0xff);           // silicon ID perpetually locked at this value
+            List<byte> misBinData = new List<byte>();
+            misBinData.Add(0xff);           // silicon ID perpetually locked at this value
 
             foreach (byte b in rawFileData)
             {
-                byte hexb = 0;
+                byte reversedByte = 0;
                 if ((b & 0x80) != 0)
-                    hexb |= 0x01;
+                    reversedByte |= 0x01;
 
                 if ((b & 0x40) != 0)
-                    hexb |= 0x02;
+                    reversedByte |= 0x02;
 
                 if ((b & 0x20) != 0)
-                    hexb |= 0x04;
+                    reversedByte |= 0x04;
 
                 if ((b & 0x10) != 0)
-                    hexb |= 0x08;
+                    reversedByte |= 0x08;
 
                 if ((b & 0x08) != 0)
-                    hexb |= 0x10;
+                    reversedByte |= 0x10;
 
                 if ((b & 0x04) != 0)
-                    hexb |= 0x20;
+                    reversedByte |= 0x20;
 
                 if ((b & 0x02) != 0)
-                    hexb |= 0x40;
+                    reversedByte |= 0x40;
 
                 if ((b & 0x01) != 0)
-                    hexb |= 0x80;
+                    reversedByte |= 0x80;
 
-                mishex.Add(hexb);
+                misBinData.Add(reversedByte);
             }
 
             try
             {
-                File.WriteAllBytes(misBinFilename, mishex.ToArray());
+                File.WriteAllBytes(misBinFilename, misBinData.ToArray());
             }
             catch (Exception)
             {
