@@ -133,7 +133,7 @@ Usage: Usage: WsnMakeMis -m myMis.mis -b myMis.bin -r myMis.raw myMis.xml
             {
                 // digital inputs/outputs have a range size of # of points
                 totalRangesBitSize = 1;
-                rangeBitSize = (int)points;
+                rangeBitSize = points;
             }
             else
             {
@@ -169,13 +169,12 @@ Usage: Usage: WsnMakeMis -m myMis.mis -b myMis.bin -r myMis.raw myMis.xml
                 XmlElement defaultElement = (XmlElement)defaultVal.Item(0);
                 
                 string defaultValStr = GetTextContent(defaultElement);
-                defVal = 0;
                 if (rangeStrType == "f32")
                 {
                     if (version < 64)
                     {
                         double range = System.Convert.ToSingle(uint.MaxValue >> (32 - rangeBitSize));
-                        float scalar = (float)((System.Convert.ToSingle(defaultValStr) - low));
+                        float scalar = (float)(System.Convert.ToSingle(defaultValStr) - low);
                         defVal = (long)(range * scalar / (high - low));
                     }
                     else
@@ -228,7 +227,7 @@ Usage: Usage: WsnMakeMis -m myMis.mis -b myMis.bin -r myMis.raw myMis.xml
 
         static void ParseAttrCmd(BinaryWriter rawFile, XmlElement elem)
         {
-            string sValTypeCode, sAckTypeCode;
+            string sAckTypeCode;
             XmlNodeList children;
             // <attr id="2" type="u16">
             //    <name>interval</name>
@@ -264,7 +263,6 @@ Usage: Usage: WsnMakeMis -m myMis.mis -b myMis.bin -r myMis.raw myMis.xml
 
             // limits
             sAckTypeCode = "";
-            children = elem.GetElementsByTagName("enum");
             if (attrType == "enum")
             {
                 // ACK type: enum
@@ -513,7 +511,7 @@ Usage: Usage: WsnMakeMis -m myMis.mis -b myMis.bin -r myMis.raw myMis.xml
             // store the position in the rawFile so that we
             // can update it later with the #bytes to skip here
             //for type safety check
-            int channel_space_field_pos = (int)(rawFile.BaseStream.Position);
+            int channel_space_field_pos = (int)rawFile.BaseStream.Position;
             rawFile.Write(PackLib.Pack("x"));
 
             // +-+ Parse the CIS XML data-nodes -+-+
@@ -879,15 +877,15 @@ namespace WsnBuild.XmlMis
             // A reader is needed to read the XML document.
             TextReader textReader = new StreamReader(filename);
 
-            object obj = ser.Deserialize(textReader);
+            mis obj = (mis)ser.Deserialize(textReader);
             textReader.Close();
 
-            this.version = ((mis)obj).version;
-            this.hotswapid = ((mis)obj).hotswapid;
-            this.moduleid = ((mis)obj).moduleid;
-            this.architecture = ((mis)obj).architecture;
-            this.name = ((mis)obj).name;
-            this.cis = ((mis)obj).cis;
+            this.version = obj.version;
+            this.hotswapid = obj.hotswapid;
+            this.moduleid = obj.moduleid;
+            this.architecture = obj.architecture;
+            this.name = obj.name;
+            this.cis = obj.cis;
         }
     }
 }
